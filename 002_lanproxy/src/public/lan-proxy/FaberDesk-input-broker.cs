@@ -104,7 +104,8 @@ static class Program {
           if ((int)observedSession != client.SessionId || (int)observedSession != Process.GetCurrentProcess().SessionId) throw new UnauthorizedAccessException("Pipe client is in another Windows session.");
         }
         using (Process app = Process.GetProcessById((int)appPid)) if ((int)observedSession != app.SessionId) throw new UnauthorizedAccessException("FaberDesk is in another Windows session.");
-        using (FileStream pipe = new FileStream(handle, FileAccess.ReadWrite, MaxInputLineBytes, true)) RunInputHost(pipe, script, appPid);
+        // Unbuffered: the host's output is written to the pipe while the next command is being read from it.
+        using (FileStream pipe = new FileStream(handle, FileAccess.ReadWrite, 1, true)) RunInputHost(pipe, script, appPid);
       }
     } finally { Marshal.FreeHGlobal(unmanaged); }
     return 0;
@@ -168,10 +169,10 @@ static class Program {
       Thread copyStderr = new Thread(() => { try { child.StandardError.ReadToEnd(); } catch {} }); copyStderr.IsBackground = true; copyStderr.Start();
       try {
         DateTime deadline = DateTime.UtcNow.AddSeconds(MaxSessionSeconds);
-        byte[] accumulated = new byte[MaxInputLineBytes];
+        byte[] accumulated = new byte[MaxInputLineBytes], received = new byte[1];
         int count = 0;
         while (DateTime.UtcNow < deadline) {
-          int byteValue = pipe.ReadByte();
+          int byteValue = pipe.Read(received, 0, 1) == 1 ? received[0] : -1;
           if (byteValue < 0) break;
           if (byteValue == 10) {
             string line = new UTF8Encoding(false, true).GetString(accumulated, 0, count).TrimEnd('\r');
