@@ -22,6 +22,8 @@ static class Program {
   [DllImport("kernel32.dll", SetLastError=true)] static extern bool ConnectNamedPipe(SafeFileHandle handle, IntPtr overlapped);
   [DllImport("kernel32.dll", SetLastError=true)] static extern bool GetNamedPipeClientProcessId(SafeFileHandle handle, out uint processId);
   [DllImport("kernel32.dll", SetLastError=true)] static extern bool GetNamedPipeClientSessionId(SafeFileHandle handle, out uint sessionId);
+  [DllImport("kernel32.dll", SetLastError=true)] static extern bool CancelIoEx(SafeFileHandle handle, IntPtr overlapped);
+  [DllImport("kernel32.dll", SetLastError=true)] static extern bool GetOverlappedResult(SafeFileHandle handle, IntPtr overlapped, out uint transferred, bool wait);
 
   static int Main(string[] args) {
     try {
@@ -94,7 +96,11 @@ static class Program {
             int code = connected ? 0 : Marshal.GetLastWin32Error();
             if (!connected && code != ErrorPipeConnected) {
               if (code != ErrorIoPending) throw new IOException("Local pipe connection failed: " + code);
-              if (!waiting.WaitOne(30000)) throw new TimeoutException("No local client connected in 30 seconds.");
+              if (!waiting.WaitOne(30000)) {
+                uint transferred;
+                CancelIoEx(handle, overlapped); GetOverlappedResult(handle, overlapped, out transferred, true);
+                throw new TimeoutException("No local client connected in 30 seconds.");
+              }
             }
           } finally { Marshal.FreeHGlobal(overlapped); }
         }
