@@ -13,8 +13,8 @@ static class Program {
   const uint PipeAccessDuplex = 0x00000003, FirstPipeInstance = 0x00080000, FileFlagOverlapped = 0x40000000;
   const uint PipeRejectRemoteClients = 0x00000008;
   const int ErrorPipeConnected = 535, ErrorIoPending = 997;
-  const FileSystemRights GenericAll = unchecked((FileSystemRights)0x10000000), GenericWrite = unchecked((FileSystemRights)0x40000000);
-  const FileSystemRights UnsafeFileRights = (FileSystemRights)1343029526;
+  const FileSystemRights GenericAll = (FileSystemRights)0x10000000, GenericWrite = (FileSystemRights)0x40000000;
+  const FileSystemRights UnsafeFileRights = GenericAll | GenericWrite | FileSystemRights.WriteData | FileSystemRights.AppendData | FileSystemRights.WriteExtendedAttributes | FileSystemRights.WriteAttributes | FileSystemRights.Delete | FileSystemRights.ChangePermissions | FileSystemRights.TakeOwnership;
   const int MaxInputLineBytes = 4096;
   const int MaxSessionSeconds = 28800;
   [StructLayout(LayoutKind.Sequential)] struct SecurityAttributes { public int length; public IntPtr securityDescriptor; [MarshalAs(UnmanagedType.Bool)] public bool inheritHandle; }
@@ -28,10 +28,10 @@ static class Program {
   static int Main(string[] args) {
     try {
       if (args.Length != 4 && !(args.Length == 1 && args[0] == "--verify-install")) throw new ArgumentException("Expected pipe GUID, bridge PID, FaberDesk PID, and client SID.");
-      string start = AppDomain.CurrentDomain.BaseDirectory, script = Path.Combine(start, "input-host.ps1");
+      string installDirectory = AppDomain.CurrentDomain.BaseDirectory, script = Path.Combine(installDirectory, "input-host.ps1");
       if (!File.Exists(script)) throw new FileNotFoundException("Input script is missing.", script);
       string programFiles = Path.GetFullPath(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)).TrimEnd(Path.DirectorySeparatorChar);
-      string root = Path.GetFullPath(start).TrimEnd(Path.DirectorySeparatorChar);
+      string root = Path.GetFullPath(installDirectory).TrimEnd(Path.DirectorySeparatorChar);
       if (!root.StartsWith(programFiles + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new UnauthorizedAccessException("Broker must be installed below Program Files.");
       if ((File.GetAttributes(programFiles) & FileAttributes.ReparsePoint) != 0) throw new UnauthorizedAccessException("Program Files path is a reparse point.");
       EnsureProtectedDirectory(programFiles);
@@ -180,7 +180,7 @@ static class Program {
         while (DateTime.UtcNow < deadline) {
           int byteValue = pipe.Read(received, 0, 1) == 1 ? received[0] : -1;
           if (byteValue < 0) break;
-          if (byteValue == 10) {
+          if (byteValue == '\n') {
             string line = new UTF8Encoding(false, true).GetString(accumulated, 0, count).TrimEnd('\r');
             count = 0;
             if (line.Length == 0) continue;
