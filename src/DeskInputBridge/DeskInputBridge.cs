@@ -57,7 +57,7 @@ internal static class Bridge
                             }
                         }
                     } catch (IOException) {
-                    } catch (System.ObjectDisposedException) {
+                    } catch (ObjectDisposedException) {
                     } finally {
                         Environment.Exit(0);
                     }
